@@ -13,7 +13,7 @@ static class Cleanup
 
             string allowedFolder = Path.GetFullPath(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "ASTKroenjeLite",
+                "PELNELINKroenjeLite",
                 "App"));
             string folder = Path.GetFullPath(args[1]);
             // Only the fixed per-user install folder may be cleaned; any other path passed in
@@ -29,14 +29,19 @@ static class Cleanup
             {
                 // Waits at most 60000 ms (one minute) for the given process; if it is still
                 // running, nothing is deleted.
-                if (!Process.GetProcessById(processId).WaitForExit(60000))
+                // HasExited is polled, since Mono's WaitForExit returns at once for a process
+                // that this one did not start.
+                Process process = Process.GetProcessById(processId);
+                for (int waited = 0; waited < 60000 && !process.HasExited; waited += 100)
+                    System.Threading.Thread.Sleep(100);
+                if (!process.HasExited)
                     return;
             }
             catch (ArgumentException) { }
 
             string[] names = new string[]
             {
-                "AST Kroenje Lite.exe",
+                "PELNELIN Kroenje Lite.exe",
                 "logo.png",
                 "logo.ico",
                 "UPATSTVO.txt",
