@@ -36,7 +36,7 @@ internal static class Program {
         } catch (Exception ex) {
             // Logging failures are swallowed so the user still sees the message box.
             try { Directory.CreateDirectory(JalnoLin.Demo.DataDirectory); File.WriteAllText(Path.Combine(JalnoLin.Demo.DataDirectory,"PELNELIN-error.log"), ex.ToString(), Encoding.UTF8); } catch {}
-            MessageBox.Show(ex.Message, "PELNELIN Кроење Lite", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            MessageBox.Show(ex.Message, "PELNELIN Кроење Lite", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }
