@@ -220,8 +220,7 @@ static class SetupCore {
         using (var src = Assembly.GetExecutingAssembly().GetManifestResourceStream("JalnoLin.Cleanup.exe")) using (var dst = File.Create(tmp)) src.CopyTo(dst);
         // The cleanup helper receives this process id and the app folder, so it can remove files
         // after this process exits. Data and trial stores outside App remain.
-        var si = new ProcessStartInfo(tmp, Process.GetCurrentProcess().Id + " \"" + AppDir + "\"") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
-        Process.Start(si);
+        Process.Start(new ProcessStartInfo(tmp, Process.GetCurrentProcess().Id + " \"" + AppDir + "\"") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
         MessageBox.Show("Програмата ќе се отстрани по затворањето на овој прозорец.\nПроектите се зачувани во:\n" + JalnoLin.Demo.DataDirectory, "PELNELIN Кроење Lite");
     }
 }
