@@ -21,10 +21,8 @@ internal sealed class SetupWindow: Form {
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         Font = new System.Drawing.Font("Segoe UI", 10F);
-        Label title = new Label { Text = "PELNELIN Кроење Lite", Font = new System.Drawing.Font("Segoe UI", 20F, System.Drawing.FontStyle.Bold), AutoSize = true, Location = new System.Drawing.Point(22, 18) };
-        Controls.Add(title);
-        Label subtitle = new Label { Text = "Демо-верзија — 60 дена од првото инсталирање", AutoSize = true, Location = new System.Drawing.Point(24, 66) };
-        Controls.Add(subtitle);
+        Controls.Add(new Label { Text = "PELNELIN Кроење Lite", Font = new System.Drawing.Font("Segoe UI", 20F, System.Drawing.FontStyle.Bold), AutoSize = true, Location = new System.Drawing.Point(22, 18) });
+        Controls.Add(new Label { Text = "Демо-верзија — 60 дена од првото инсталирање", AutoSize = true, Location = new System.Drawing.Point(24, 66) });
         TextBox details = new TextBox {
                 Multiline = true,
                 ReadOnly = true,
@@ -43,8 +41,7 @@ internal sealed class SetupWindow: Form {
         details.SelectionStart = 0;
         details.SelectionLength = 0;
         Controls.Add(details);
-        Label location = new Label { Text = "Локација: " + SetupCore.AppDir, Location = new System.Drawing.Point(24, 350), Size = new System.Drawing.Size(600, 43) };
-        Controls.Add(location);
+        Controls.Add(new Label { Text = "Локација: " + SetupCore.AppDir, Location = new System.Drawing.Point(24, 350), Size = new System.Drawing.Size(600, 43) });
         // The selection is cleared again once the form is shown, because focusing and showing the
         // read-only box can select its whole text.
         Shown += delegate {
